@@ -13,7 +13,7 @@ public static class EnvConfigLoader
         ".onion", ".home.arpa",
     ];
 
-    internal static string? Env(string key) => null;
+    internal static string? Env(string key) => Environment.GetEnvironmentVariable(key);
 
     public static LauncherConfig Load(string baseDirectory, string launcherVersion)
     {
