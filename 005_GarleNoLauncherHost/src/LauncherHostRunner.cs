@@ -21,20 +21,22 @@ public static class LauncherHostRunner
         TaskCompletionSource<bool>? frontendConnected,
         CancellationToken ct)
     {
-        var config = LauncherConfigLoader.Load();
+        var config = EnvConfigLoader.Load(AppContext.BaseDirectory,
+            System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "0.1.0");
         WebApplication? app = null;
+        var port = Ports.Find();
 
         try
         {
-            app = Build(args, config, Ports.Find(), connectionToken, frontendConnected);
+            app = Build(args, config, port, connectionToken, frontendConnected);
             await app.StartAsync(ct);
-            started?.TrySetResult(0);
+            started?.TrySetResult(port);
             await app.WaitForShutdownAsync(ct);
         }
         catch
         {
-            // TrySetResult, because a failure after StartAsync finds the signal already set to 0;
-            // -1 tells a waiter that startup failed.
+            // TrySetResult, because a failure after StartAsync finds the signal already set to the
+            // bound port; -1 tells a waiter that startup failed.
             started?.TrySetResult(-1);
             throw;
         }

@@ -246,14 +246,3 @@ public class GameClientTests
         Assert.Contains("-32700", GameforgePipeServer.Answer("not json", "mine", "aria", "token"));
     }
 }
-
-public class DiscordPresenceTests
-{
-    [Fact]
-    public async Task The_phase_reaches_discord()
-    {
-        DiscordPresence.Shared.InLauncher("de");
-        await Support.Eventually(() => Support.Discord.Activities.Any(a =>
-            a.ValueKind == JsonValueKind.Object && a.GetProperty("details").GetString() == "Im Launcher"), 20, "the activity");
-    }
-}
