@@ -38,8 +38,10 @@ public sealed partial class LauncherConnection
                 ?? throw new InvalidDataException("The patch manifest is empty.");
 
             var recorded = PatchVersionFile.Load(gameDirectory);
-            // A repair hashes every file; otherwise files untouched since the last verification are trusted.
-            var trustedBefore = repair ? null : recorded.VerifiedAt;
+            // Files untouched since they were verified against this same manifest are trusted by
+            // their times; a repair or a changed manifest hashes them again.
+            DateTimeOffset? TrustedBefore(string text, string? recordedSha256) =>
+                !repair && Sha256Hex.Of(text) == recordedSha256 ? recorded.VerifiedAt : null;
             var verifiedAt = DateTimeOffset.UtcNow;
 
             var officialSha256 = recorded.OfficialManifestSha256;
@@ -49,14 +51,15 @@ public sealed partial class LauncherConnection
                 var overlayFiles = manifest.Entries.Select(entry => PatchPath.Key(gameDirectory, entry.Path)).ToHashSet();
                 var official = new OfficialPatchSession(gameDirectory, config.OfficialPatchBaseUrl, downloader, _officialPause);
                 // A failed official pass has already sent its error frame.
-                if (!await official.RunAsync(OfficialManifestSerializer.Parse(officialJson), overlayFiles, repair, ReportProgress, ct, trustedBefore))
+                if (!await official.RunAsync(OfficialManifestSerializer.Parse(officialJson), overlayFiles, repair, ReportProgress, ct,
+                    TrustedBefore(officialJson, recorded.OfficialManifestSha256)))
                 {
                     return;
                 }
                 officialSha256 = Sha256Hex.Of(officialJson);
             }
 
-            await patch.RunAsync(manifest, ReportProgress, trustedBefore, ct);
+            await patch.RunAsync(manifest, ReportProgress, TrustedBefore(json, recorded.OverlayManifestSha256), ct);
 
             new PatchVersionFile(manifest.Version, Sha256Hex.Of(json), officialSha256, verifiedAt).Save(gameDirectory);
             _verifiedOverlay = manifest;

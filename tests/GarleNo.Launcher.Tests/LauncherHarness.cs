@@ -35,7 +35,9 @@ public sealed class LauncherHarness : IAsyncDisposable
     public TaskCompletionSource<bool> FrontendReady { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
     public DpapiTokenStore Vault { get; } = new();
 
-    public static async Task<LauncherHarness> StartAsync(Func<LauncherHarness, LauncherConfig, LauncherConfig>? adjust = null)
+    public delegate LauncherConfig Adjust(LauncherHarness harness, LauncherConfig config);
+
+    public static async Task<LauncherHarness> StartAsync(Adjust? adjust = null)
     {
         var harness = new LauncherHarness();
         var platform = harness.Platform = await PlatformServer.StartAsync();
