@@ -8,6 +8,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Media = System.Windows.Media;
+using Path = System.Windows.Shapes.Path;
 
 namespace GarleNo.Launcher.Shell;
 
