@@ -64,7 +64,8 @@ public sealed class GameforgePipeServer : IGameClientLauncher
     /// <summary>Answers the client, one connection after another, until it exits.</summary>
     static async Task ServeAsync(NamedPipeServerStream pipe, string pipeName, string sessionId, string accountName, string playToken, Process process)
     {
-        using var exited = new CancellationTokenSource();
+        // Not disposed: the Exited handler may still cancel it after serving has ended.
+        var exited = new CancellationTokenSource();
         process.EnableRaisingEvents = true;
         process.Exited += (_, _) => exited.Cancel();
         if (process.HasExited) exited.Cancel();

@@ -75,7 +75,10 @@ public sealed partial class LauncherConnection
 
         void ReportProgress(PatchProgressPayload progress)
         {
-            DiscordPresence.Shared.Updating(settings.Language, progress.Percent);
+            if (progress.Phase != "error")
+            {
+                DiscordPresence.Shared.Updating(settings.Language, progress.Percent);
+            }
             _ = SendAsync("patch:progress", progress, ct);
         }
     }

@@ -23,7 +23,7 @@ public class EnvConfigLoaderTests
             var config = EnvConfigLoader.Load(AppContext.BaseDirectory, "2.4.1");
             Assert.Equal(("https://api.garleno.net/v2/", "/games/garleno", "2.4.1"), (config.ApiUrl, config.GameClientDir, config.LauncherVersion));
 
-            foreach (var refused in new[] { "http://api.garleno.net/", "https://localhost/", "https://127.0.0.1/", "https://[::1]/", "https://93.184.216.34/", "https://intranet/", "https://api.garleno.lan./", "https://user:pw@garleno.net/" })
+            foreach (var refused in new[] { "http://api.garleno.net/", "https://localhost/", "https://127.0.0.1/", "https://[::1]/", "https://203.0.113.7/", "https://intranet/", "https://api.garleno.lan./", "https://user:pw@garleno.net/" })
             {
                 Environment.SetEnvironmentVariable("LAUNCHER_API_URL", refused);
                 Assert.Throws<InvalidDataException>(() => EnvConfigLoader.Load(AppContext.BaseDirectory, "2.4.1"));
@@ -88,6 +88,14 @@ public class WebApiClientTests
         var right = await client.LoginAsync("aria", "sunrise-42", default);
         Assert.True(right.Ok);
         Assert.Equal(2, right.Account!.Characters!.Count);
+
+        // A device on the platform's ban list gets no play token.
+        var banned = new HardwareFingerprint("00000000-dead-beef-0000-000000000000", "00155D000001");
+        var clean = new HardwareFingerprint("11111111-2222-3333-4444-555555555555", "00155D000002");
+        Assert.True(await client.IsHardwareBannedAsync(right.AccessToken!, banned, default));
+        Assert.False(await client.IsHardwareBannedAsync(right.AccessToken!, clean, default));
+        Assert.Null(await client.GetPlayTokenAsync(right.AccessToken!, "en", banned, default));
+        Assert.NotNull(await client.GetPlayTokenAsync(right.AccessToken!, "en", clean, default));
 
         var refusal = "{\"success\":false,\"message\":\"busy\"}";
         foreach (var status in new[] { HttpStatusCode.ServiceUnavailable, HttpStatusCode.TooManyRequests })
