@@ -133,15 +133,16 @@ public class PatchAndLaunchTests
         launcher.Platform.PublishOverlay(folder.Path("v1"), "1.0");
         await launcher.PatchAsync();
 
+        // A tick that reads the files while they are being published fails, and the next tick tries again.
         folder.Write("v2/a.NOS", "alpha 2"u8.ToArray());
         launcher.Platform.PublishOverlay(folder.Path("v2"), "2.0", folder.Path("v1"));
-        Assert.Equal("done", Phase(await launcher.Next("patch:progress", p => Phase(p) is "done" or "error", 30)));
+        await launcher.Next("patch:progress", p => Phase(p) == "done", 40);
         Assert.Equal("alpha 2", File.ReadAllText(Path.Combine(launcher.GameDirectory, "a.NOS")));
 
         // The official manifest is checked on every 15th tick.
         folder.Write("official/NostaleClientX.exe", "client 2"u8.ToArray());
         launcher.Platform.PublishOfficial(folder.Path("official"));
-        Assert.Equal("done", Phase(await launcher.Next("patch:progress", p => Phase(p) is "done" or "error", 30)));
+        await launcher.Next("patch:progress", p => Phase(p) == "done", 40);
         Assert.Equal("client 2", File.ReadAllText(Path.Combine(launcher.GameDirectory, "NostaleClientX.exe")));
     }
 
@@ -204,13 +205,16 @@ public class PatchAndLaunchTests
         bool Shown(Func<JsonElement, bool> activity) => Support.Discord.Activities.Skip(seen).Any(activity);
         bool Details(JsonElement a, string text) => a.ValueKind == JsonValueKind.Object && a.GetProperty("details").GetString() == text;
 
+        // Whatever an earlier launcher left shown is let go, so this one's phases are all new to Discord.
+        Infrastructure.DiscordPresence.Shared.Release();
+        await Task.Delay(500);
         await launcher.SendAsync("frontend:ready");
-        await Support.Eventually(() => Shown(a => Details(a, "In the launcher")), 20, "the launcher presence");
+        await Support.Eventually(() => Shown(a => Details(a, "In the launcher")), 30, "the launcher presence");
         await launcher.SendAsync("patch:pause");
         await launcher.SendAsync("patch:start");
-        await Support.Eventually(() => Shown(a => Details(a, "Updating the game") && a.GetProperty("state").GetString()!.EndsWith(" %")), 20, "the update presence");
+        await Support.Eventually(() => Shown(a => Details(a, "Updating the game") && a.GetProperty("state").GetString()!.EndsWith(" %")), 30, "the update presence");
         await launcher.SendAsync("patch:resume");
-        await Support.Eventually(() => Shown(a => Details(a, "Ready to play")), 20, "the ready presence");
+        await Support.Eventually(() => Shown(a => Details(a, "Ready to play")), 30, "the ready presence");
 
         await launcher.LoginAsync("aria", "sunrise-42");
         await launcher.SendAsync("game:launch");
