@@ -37,31 +37,33 @@ public sealed partial class LauncherConnection
             var manifest = JsonSerializer.Deserialize(json, PatchManifestJsonContext.Default.PatchManifest)
                 ?? throw new InvalidDataException("The patch manifest is empty.");
 
+            var overlaySha256 = Sha256Hex.Of(json);
             var recorded = PatchVersionFile.Load(gameDirectory);
             // Files untouched since they were verified against this same manifest are trusted by
             // their times; a repair or a changed manifest hashes them again.
-            DateTimeOffset? TrustedBefore(string text, string? recordedSha256) =>
-                !repair && Sha256Hex.Of(text) == recordedSha256 ? recorded.VerifiedAt : null;
+            DateTimeOffset? TrustedBefore(string sha256, string? recordedSha256) =>
+                !repair && sha256 == recordedSha256 ? recorded.VerifiedAt : null;
             var verifiedAt = DateTimeOffset.UtcNow;
 
             var officialSha256 = recorded.OfficialManifestSha256;
             if (!string.IsNullOrWhiteSpace(config.OfficialManifestUrl))
             {
                 var officialJson = await downloader.DownloadStringAsync(config.OfficialManifestUrl, ct);
+                var fetchedSha256 = Sha256Hex.Of(officialJson);
                 var overlayFiles = manifest.Entries.Select(entry => PatchPath.Key(gameDirectory, entry.Path)).ToHashSet();
                 var official = new OfficialPatchSession(gameDirectory, config.OfficialPatchBaseUrl, downloader, _officialPause);
                 // A failed official pass has already sent its error frame.
                 if (!await official.RunAsync(OfficialManifestSerializer.Parse(officialJson), overlayFiles, repair, ReportProgress, ct,
-                    TrustedBefore(officialJson, recorded.OfficialManifestSha256)))
+                    TrustedBefore(fetchedSha256, recorded.OfficialManifestSha256)))
                 {
                     return;
                 }
-                officialSha256 = Sha256Hex.Of(officialJson);
+                officialSha256 = fetchedSha256;
             }
 
-            await patch.RunAsync(manifest, ReportProgress, TrustedBefore(json, recorded.OverlayManifestSha256), ct);
+            await patch.RunAsync(manifest, ReportProgress, TrustedBefore(overlaySha256, recorded.OverlayManifestSha256), ct);
 
-            new PatchVersionFile(manifest.Version, Sha256Hex.Of(json), officialSha256, verifiedAt).Save(gameDirectory);
+            new PatchVersionFile(manifest.Version, overlaySha256, officialSha256, verifiedAt).Save(gameDirectory);
             _verifiedOverlay = manifest;
             _overlayVerifiedAt = verifiedAt;
             logger.LogInformation("Game files are up to date ({Version})", manifest.Version);
