@@ -140,7 +140,9 @@ public class HostJobTests
     public async Task Logout_remove_and_refresh_of_the_saved_account()
     {
         await using var launcher = await LauncherHarness.StartAsync();
-        await launcher.LoginAsync("aria", "sunrise-42", remember: true);
+        // An account saved by an earlier run, whose look this run has not seen yet. (A sign-in
+        // fetches the look itself, and a refresh then only sends a look that changed.)
+        launcher.Vault.Save(new(1001, "aria", "aria@garleno.test", "", "earlier-refresh-token"));
 
         await launcher.SendAsync("account:refresh");
         var card = (await launcher.Next("account:saved", p => Text(p.GetProperty("account"), "nameplate") is not null)).GetProperty("account");
@@ -148,6 +150,7 @@ public class HostJobTests
         Assert.StartsWith("data:image/png;base64,", Text(card, "nameplate"));
         Assert.True(File.Exists(Path.Combine(LauncherPaths.Looks, "1001.json")));
 
+        await launcher.LoginAsync("aria", "sunrise-42", remember: true);
         await launcher.SendAsync("auth:logout");
         await launcher.SendAsync("game:launch");
         Assert.Equal("session", Text(await launcher.Next("game:error"), "code"));
