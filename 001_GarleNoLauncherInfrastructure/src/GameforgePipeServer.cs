@@ -66,9 +66,20 @@ public sealed class GameforgePipeServer : IGameClientLauncher
     {
         // Not disposed: the Exited handler may still cancel it after serving has ended.
         var exited = new CancellationTokenSource();
-        process.EnableRaisingEvents = true;
-        process.Exited += (_, _) => exited.Cancel();
-        if (process.HasExited) exited.Cancel();
+        // A handle of its own: the caller owns the one it gets and may dispose it while the game
+        // still runs, and a disposed Process raises no Exited.
+        Process? watched = null;
+        try
+        {
+            watched = Process.GetProcessById(process.Id);
+            watched.EnableRaisingEvents = true;
+            watched.Exited += (_, _) => exited.Cancel();
+            if (watched.HasExited) exited.Cancel();
+        }
+        catch (ArgumentException)
+        {
+            exited.Cancel(); // already gone
+        }
         try
         {
             while (!exited.IsCancellationRequested)
@@ -90,6 +101,7 @@ public sealed class GameforgePipeServer : IGameClientLauncher
         finally
         {
             await pipe.DisposeAsync();
+            watched?.Dispose();
         }
     }
 

@@ -31,7 +31,7 @@ public class PatchAndLaunchTests
         var big = RandomNumberGenerator.GetBytes(40_000);
         folder.Write("v1/a.NOS", big);
         folder.Write("v1/sub/b.NOS", RandomNumberGenerator.GetBytes(3_000));
-        folder.Write("v1/old.NOS", "retired"u8.ToArray());
+        folder.Write("v1/retired/old.NOS", "retired"u8.ToArray());
         launcher.Platform.PublishOverlay(folder.Path("v1"), "1.0");
         await launcher.PatchAsync();
         Assert.Equal(big, File.ReadAllBytes(Path.Combine(launcher.GameDirectory, "a.NOS")));
@@ -47,8 +47,17 @@ public class PatchAndLaunchTests
         await launcher.PatchAsync();
         Assert.Equal(changed, File.ReadAllBytes(Path.Combine(launcher.GameDirectory, "a.NOS")));
         Assert.Equal("fresh", File.ReadAllText(Path.Combine(launcher.GameDirectory, "new.NOS")));
-        Assert.False(File.Exists(Path.Combine(launcher.GameDirectory, "old.NOS")));
+        Assert.False(File.Exists(Path.Combine(launcher.GameDirectory, "retired", "old.NOS")));
         Assert.Equal("2.0", PatchVersionFile.Read(launcher.GameDirectory));
+
+        // A fresh folder never had the removed file's folder: the pass still installs everything.
+        var fresh = folder.Path("fresh game");
+        File.WriteAllBytes(Path.Combine(launcher.Platform.CdnDirectory, "files", "a.NOS"), changed);
+        await launcher.SendAsync("settings:update", new { gameClientPath = fresh });
+        await launcher.Next("settings:state");
+        await launcher.PatchAsync();
+        Assert.Equal(changed, File.ReadAllBytes(Path.Combine(fresh, "a.NOS")));
+        Assert.Equal("2.0", PatchVersionFile.Read(fresh));
     }
 
     [Fact]

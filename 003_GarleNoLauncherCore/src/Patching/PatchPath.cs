@@ -12,7 +12,9 @@ public static class PatchPath
         var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(gameDirectory));
         var relative = relativePath.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
         var full = Path.GetFullPath(Path.Combine(root, relative));
-        if (Path.IsPathRooted(relative) || !full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        // A drive root (D:\, /) keeps its separator.
+        var prefix = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
+        if (Path.IsPathRooted(relative) || !full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException($"The manifest path {relativePath} leaves the game folder.");
         return full;
     }

@@ -68,7 +68,11 @@ public sealed class PatchSession
         }
 
         foreach (var removed in manifest.Removed ?? [])
-            File.Delete(PatchPath.ResolveUnderGameDirectory(_gameDirectory, removed));
+        {
+            // A file whose folder was never there is already gone.
+            try { File.Delete(PatchPath.ResolveUnderGameDirectory(_gameDirectory, removed)); }
+            catch (DirectoryNotFoundException) { }
+        }
     }
 
     private async Task UpdateAsync(PatchManifest manifest, PatchManifestEntry entry, Action<long> onReceived, CancellationToken transfer, CancellationToken ct)
