@@ -76,7 +76,7 @@ public sealed class GameforgePipeServer : IGameClientLauncher
             watched.Exited += (_, _) => exited.Cancel();
             if (watched.HasExited) exited.Cancel();
         }
-        catch (ArgumentException)
+        catch (Exception ex) when (ex is ArgumentException || ex.IsProcessGone())
         {
             exited.Cancel(); // already gone
         }
