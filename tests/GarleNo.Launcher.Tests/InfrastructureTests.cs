@@ -127,15 +127,15 @@ public class PatchingTests : IAsyncLifetime
     (string Published, string Game) Official()
     {
         var published = _folder.Path("published");
-        _folder.Write("published/NostaleClientX.exe", RandomNumberGenerator.GetBytes(3000));
-        _folder.Write("published/data/NSgtdData.NOS", RandomNumberGenerator.GetBytes(5000));
+        _folder.Write("published/client.bin", RandomNumberGenerator.GetBytes(3000));
+        _folder.Write("published/data/base.NOS", RandomNumberGenerator.GetBytes(5000));
         _folder.Write("published/Config.dat", "fullscreen=1"u8.ToArray());
         _folder.Write("published/overlay.NOS", "official copy"u8.ToArray());
         _platform.PublishOfficial(published, new Dictionary<string, int> { ["Config.dat"] = 4 });
         var game = _folder.Path("game");
         _folder.Write("game/Config.dat", "fullscreen=0"u8.ToArray());
         _folder.Write("game/overlay.NOS", "the overlay's copy"u8.ToArray());
-        _folder.Write("game/data/NSgtdData.NOS", File.ReadAllBytes(Path.Combine(published, "data", "NSgtdData.NOS")));
+        _folder.Write("game/data/base.NOS", File.ReadAllBytes(Path.Combine(published, "data", "base.NOS")));
         return (published, game);
     }
 
@@ -152,7 +152,7 @@ public class PatchingTests : IAsyncLifetime
 
         Assert.True(await session.RunAsync(await Manifest(), overlay, fullVerify: false, progress.Add, default));
 
-        Assert.Equal(File.ReadAllBytes(Path.Combine(published, "NostaleClientX.exe")), File.ReadAllBytes(Path.Combine(game, "NostaleClientX.exe")));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(published, "client.bin")), File.ReadAllBytes(Path.Combine(game, "client.bin")));
         Assert.Equal("fullscreen=0", File.ReadAllText(Path.Combine(game, "Config.dat")));
         Assert.Equal("the overlay's copy", File.ReadAllText(Path.Combine(game, "overlay.NOS")));
         Assert.Equal(1, progress.Last().FilesDone);
@@ -164,7 +164,7 @@ public class PatchingTests : IAsyncLifetime
     {
         var (_, game) = Official();
         // The server's copy no longer matches the manifest.
-        File.WriteAllText(Path.Combine(_platform.OfficialDirectory, "files", "NostaleClientX.exe"), "tampered");
+        File.WriteAllText(Path.Combine(_platform.OfficialDirectory, "files", "client.bin"), "tampered");
         var attempts = 0;
         var progress = new List<PatchProgressPayload>();
         var session = new OfficialPatchSession(game, new Uri(_platform.BaseUrl, "official/").ToString(), Downloader,
@@ -172,8 +172,8 @@ public class PatchingTests : IAsyncLifetime
 
         Assert.False(await session.RunAsync(await Manifest(), new HashSet<string>(), false, progress.Add, default));
         Assert.Equal(OfficialPatchSession.MaxAttempts - 1, attempts);
-        Assert.Equal(("error", "NostaleClientX.exe"), (progress.Last().Phase, progress.Last().CurrentFile));
-        Assert.False(File.Exists(Path.Combine(game, "NostaleClientX.exe")));
+        Assert.Equal(("error", "client.bin"), (progress.Last().Phase, progress.Last().CurrentFile));
+        Assert.False(File.Exists(Path.Combine(game, "client.bin")));
     }
 
     [Fact]
@@ -187,10 +187,10 @@ public class PatchingTests : IAsyncLifetime
 
         await Task.Delay(500);
         Assert.False(run.IsCompleted);
-        Assert.False(File.Exists(Path.Combine(game, "NostaleClientX.exe")));
+        Assert.False(File.Exists(Path.Combine(game, "client.bin")));
         gate.Resume();
         Assert.True(await run.WaitAsync(TimeSpan.FromSeconds(20)));
-        Assert.True(File.Exists(Path.Combine(game, "NostaleClientX.exe")));
+        Assert.True(File.Exists(Path.Combine(game, "client.bin")));
     }
 
     [Fact]

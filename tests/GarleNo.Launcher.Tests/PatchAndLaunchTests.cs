@@ -111,8 +111,8 @@ public class PatchAndLaunchTests
     {
         await using var launcher = await LauncherHarness.StartAsync(WithOfficial());
         var folder = launcher.Folder;
-        folder.Write("official/NostaleClientX.exe", RandomNumberGenerator.GetBytes(5_000));
-        folder.Write("official/data/NSgtdData.NOS", RandomNumberGenerator.GetBytes(2_000));
+        folder.Write("official/client.bin", RandomNumberGenerator.GetBytes(5_000));
+        folder.Write("official/data/base.NOS", RandomNumberGenerator.GetBytes(2_000));
         folder.Write("official/Lang.NOS", "official copy"u8.ToArray());
         launcher.Platform.PublishOfficial(folder.Path("official"));
         folder.Write("overlay/Lang.NOS", "overlay copy"u8.ToArray());
@@ -123,11 +123,11 @@ public class PatchAndLaunchTests
         await launcher.Next("patch:progress", p => Phase(p) == "checking");
         await Task.Delay(700);
         Assert.False(launcher.Holds("patch:progress", p => Phase(p) is "done" or "error"));
-        Assert.False(File.Exists(Path.Combine(launcher.GameDirectory, "NostaleClientX.exe")));
+        Assert.False(File.Exists(Path.Combine(launcher.GameDirectory, "client.bin")));
 
         await launcher.SendAsync("patch:resume");
         Assert.Equal("done", Phase(await launcher.Next("patch:progress", p => Phase(p) is "done" or "error", 30)));
-        Assert.Equal(File.ReadAllBytes(folder.Path("official/data/NSgtdData.NOS")), File.ReadAllBytes(Path.Combine(launcher.GameDirectory, "data", "NSgtdData.NOS")));
+        Assert.Equal(File.ReadAllBytes(folder.Path("official/data/base.NOS")), File.ReadAllBytes(Path.Combine(launcher.GameDirectory, "data", "base.NOS")));
         Assert.Equal("overlay copy", File.ReadAllText(Path.Combine(launcher.GameDirectory, "Lang.NOS")));
     }
 
@@ -136,7 +136,7 @@ public class PatchAndLaunchTests
     {
         await using var launcher = await LauncherHarness.StartAsync(WithOfficial(TimeSpan.FromMilliseconds(200)));
         var folder = launcher.Folder;
-        folder.Write("official/NostaleClientX.exe", "client 1"u8.ToArray());
+        folder.Write("official/client.bin", "client 1"u8.ToArray());
         launcher.Platform.PublishOfficial(folder.Path("official"));
         folder.Write("v1/a.NOS", "alpha"u8.ToArray());
         launcher.Platform.PublishOverlay(folder.Path("v1"), "1.0");
@@ -149,10 +149,10 @@ public class PatchAndLaunchTests
         Assert.Equal("alpha 2", File.ReadAllText(Path.Combine(launcher.GameDirectory, "a.NOS")));
 
         // The official manifest is checked on every 15th tick.
-        folder.Write("official/NostaleClientX.exe", "client 2"u8.ToArray());
+        folder.Write("official/client.bin", "client 2"u8.ToArray());
         launcher.Platform.PublishOfficial(folder.Path("official"));
         await launcher.Next("patch:progress", p => Phase(p) == "done", 40);
-        Assert.Equal("client 2", File.ReadAllText(Path.Combine(launcher.GameDirectory, "NostaleClientX.exe")));
+        Assert.Equal("client 2", File.ReadAllText(Path.Combine(launcher.GameDirectory, "client.bin")));
     }
 
     [Fact]
@@ -205,7 +205,7 @@ public class PatchAndLaunchTests
     {
         await using var launcher = await LauncherHarness.StartAsync(WithOfficial());
         var folder = launcher.Folder;
-        folder.Write("official/NostaleClientX.exe", "client"u8.ToArray());
+        folder.Write("official/client.bin", "client"u8.ToArray());
         launcher.Platform.PublishOfficial(folder.Path("official"));
         folder.Write("v1/a.NOS", "alpha"u8.ToArray());
         launcher.Platform.PublishOverlay(folder.Path("v1"), "1.0");
