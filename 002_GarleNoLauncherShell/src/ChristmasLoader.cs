@@ -65,6 +65,7 @@ public sealed class ChristmasLoader : SeasonLoader
     readonly LinearGradientBrush _streakBrush;
 
     DateTime _started;
+    DateTime _last;
     DateTime _blowStarted;
     Point _mouth;
     bool _landed, _burst, _blowing;
@@ -267,7 +268,7 @@ public sealed class ChristmasLoader : SeasonLoader
 
     void Start()
     {
-        _started = DateTime.UtcNow;
+        _started = _last = DateTime.UtcNow;
         var drop = TimeSpan.FromSeconds(0.75);
         _body.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromSeconds(0.2)));
         // Drops from 85% of the panel's height above the resting spot. The ease-in makes him fall
@@ -533,7 +534,10 @@ public sealed class ChristmasLoader : SeasonLoader
             return;
         }
 
-        var seconds = (DateTime.UtcNow - _started).TotalSeconds;
+        var now = DateTime.UtcNow;
+        var step = Math.Min(0.1, (now - _last).TotalSeconds);
+        _last = now;
+        var seconds = (now - _started).TotalSeconds;
         // The wind wanders between -4 and 62 px/s.
         var wind = 14 + (Math.Sin(seconds * 0.35) * 18) + (Math.Max(0, Math.Sin((seconds * 0.9) + 1.3)) * 30);
 
@@ -541,8 +545,8 @@ public sealed class ChristmasLoader : SeasonLoader
         {
             // Wind pushes bigger flakes more: a 3 px flake gets half of it, and a 6 px flake all
             // of it.
-            particle.X += ((wind * (particle.Dot.Width / 6.0)) + (Math.Sin((seconds * 1.3) + particle.Seed) * 12)) * (1.0 / 60.0);
-            particle.Y += particle.Vy * (1.0 / 60.0);
+            particle.X += ((wind * (particle.Dot.Width / 6.0)) + (Math.Sin((seconds * 1.3) + particle.Seed) * 12)) * step;
+            particle.Y += particle.Vy * step;
             // A flake that falls out at the bottom comes back above the top at a new random X.
             if (particle.Y > h + 12)
             {
@@ -557,28 +561,29 @@ public sealed class ChristmasLoader : SeasonLoader
             Canvas.SetTop(particle.Dot, particle.Y);
         }
 
-        Advance(_puffs, _nearSnow, 1.0 / 60.0, puff =>
+        Advance(_puffs, _nearSnow, step, puff =>
         {
-            puff.X += puff.Vx * (1.0 / 60.0);
-            puff.Y += puff.Vy * (1.0 / 60.0);
-            // Gravity is 520 px/s², and sideways speed loses 1.5% every frame.
-            puff.Vy += 520.0 * (1.0 / 60.0);
-            puff.Vx *= 0.985;
+            puff.X += puff.Vx * step;
+            puff.Y += puff.Vy * step;
+            // Gravity is 520 px/s², and sideways speed loses 1.5% every 60th of a second.
+            puff.Vy += 520.0 * step;
+            puff.Vx *= Math.Pow(0.985, step * 60);
             puff.Dot.Opacity = 1 - (puff.Life / puff.Max);
         });
 
         if (_blowing)
         {
-            Blow((DateTime.UtcNow - _blowStarted).TotalSeconds, 1.0 / 60.0);
+            Blow((DateTime.UtcNow - _blowStarted).TotalSeconds, step);
         }
 
-        Advance(_gusts, _breath, 1.0 / 60.0, gust =>
+        Advance(_gusts, _breath, step, gust =>
         {
-            // Speed grows by 2.5% each frame, about 4.4 times over 60 frames.
-            gust.Vx *= 1.025; // it picks up speed as it goes
-            gust.Vy *= 1.025;
-            gust.X += gust.Vx * (1.0 / 60.0);
-            gust.Y += gust.Vy * (1.0 / 60.0);
+            // Speed grows by 2.5% each 60th of a second, about 4.4 times over one second.
+            var growth = Math.Pow(1.025, step * 60);
+            gust.Vx *= growth; // it picks up speed as it goes
+            gust.Vy *= growth;
+            gust.X += gust.Vx * step;
+            gust.Y += gust.Vy * step;
             if (gust.Dot is Rectangle streak)
             {
                 streak.Width = gust.Base * (1 + (gust.Life * 14)); // the slivers stretch out into the air
@@ -596,16 +601,19 @@ public sealed class ChristmasLoader : SeasonLoader
     // 1.2 seconds it pushes every flake away from it, then the air is still again.
     void Blow(double seconds, double step)
     {
-        // Each frame in the first 0.8 s adds 11 dots and 3 streaks, about 530 dots and 140 streaks
-        // at 60 frames a second.
+        // Each 60th of a second in the first 0.8 s adds 11 dots and 3 streaks, about 530 dots and
+        // 140 streaks in all, whatever the display's frame rate.
         if (seconds < 0.8)
         {
-            for (var i = 0; i < 11; i++)
+            // A frame longer or shorter than that adds its share, rounded at random.
+            var dots = (int)((11 * step * 60) + _random.NextDouble());
+            var streaks = (int)((3 * step * 60) + _random.NextDouble());
+            for (var i = 0; i < dots; i++)
             {
                 var angle = _random.NextDouble() * Math.PI * 2;
                 var speed = 260 + (_random.NextDouble() * 840);
                 var d = 4 + (_random.NextDouble() * 9);
-                // Four of every eleven dots, those with i of 0, 3, 6 and 9, are ice.
+                // Every third dot, those with i of 0, 3, 6 and so on, is ice: four of eleven at 60 Hz.
                 var dot = new Ellipse { Width = d, Height = d, Fill = i % 3 == 0 ? _iceBrush : _flakeBrush };
                 _breath.Children.Add(dot);
                 // Vertical speed is cut to 80%, so the spray spreads wider than it is tall.
@@ -613,7 +621,7 @@ public sealed class ChristmasLoader : SeasonLoader
             }
 
             // A few fast streaks of frost.
-            for (var i = 0; i < 3; i++)
+            for (var i = 0; i < streaks; i++)
             {
                 var angle = _random.NextDouble() * Math.PI * 2;
                 var speed = 600 + (_random.NextDouble() * 900);

@@ -406,8 +406,11 @@ public sealed class MainWindow : Window
             }
             else if (!running && _gameWasRunning)
             {
-                // A game that has ended leaves no windowless counts behind for the next one.
+                // A game that has ended leaves no windowless counts or window flag behind for the
+                // next one, so a client started again soon gets its own grace period.
                 _windowlessTicks.Clear();
+                _ticksWithoutWindow = 0;
+                _gameHadWindow = false;
                 WindowState = WindowState.Normal;
                 Activate();
             }
