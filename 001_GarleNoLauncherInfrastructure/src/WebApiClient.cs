@@ -59,7 +59,7 @@ public sealed class WebApiClient : ILauncherApi
         {
             using var response = await _http.PostAsJsonAsync(Endpoint(path), body, JsonOptions, ct);
             var dto = await response.Content.ReadFromJsonAsync<LoginResponseDto>(JsonOptions, ct);
-            // A reply with Success true but no Account is still reported as a failure.
+            // A reply with Success true but no Account is still reported as a failure, an accepted one.
             if (dto is null || !dto.Success || dto.Account is null)
             {
                 // Only a parsed 4xx-or-lower reply with Success false counts as conclusive. 5xx,
@@ -77,7 +77,8 @@ public sealed class WebApiClient : ILauncherApi
                     dto?.Code,
                     dto?.Verification is { Ticket.Length: > 0 } v && v.Method is { Length: > 0 } m
                         ? new ApiLoginVerification(v.Ticket!, m, v.EmailHint)
-                        : null);
+                        : null,
+                    dto?.Success == true);
             }
             // The device token is stored only after a full successful login, and only when the
             // server sent a non-empty one.

@@ -51,14 +51,18 @@ public sealed class GameProcessTracker
         }
 
         var ended = 0;
+        var gate = new Lock();
         void EndTracking()
         {
             // Both the Exited handler and the window watcher call this; the exchange makes removal
-            // and the false notification happen exactly once.
-            if (Interlocked.Exchange(ref ended, 1) == 0)
+            // and the false notification happen exactly once. The gate keeps it after the true one.
+            lock (gate)
             {
-                _running.TryRemove(accountId, out _);
-                StateChanged?.Invoke(accountId, false);
+                if (Interlocked.Exchange(ref ended, 1) == 0)
+                {
+                    _running.TryRemove(accountId, out _);
+                    StateChanged?.Invoke(accountId, false);
+                }
             }
         }
 
@@ -77,7 +81,14 @@ public sealed class GameProcessTracker
             return true;
         }
 
-        StateChanged?.Invoke(accountId, true);
+        // An exit between the check and here has already said false; true is not said after it.
+        lock (gate)
+        {
+            if (ended == 0)
+            {
+                StateChanged?.Invoke(accountId, true);
+            }
+        }
         _ = WatchWindowAsync(process, EndTracking);
         return true;
     }

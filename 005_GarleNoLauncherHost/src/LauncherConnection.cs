@@ -442,8 +442,8 @@ public sealed partial class LauncherConnection(
 
         // A lapsed or locked ticket cannot be retried.
         var code = AuthCode(result);
-        // AuthCode turns "verification_expired" into "verification-expired". An uncoded failure
-        // that was not rejected becomes "unreachable".
+        // AuthCode turns "verification_expired" into "verification-expired". A code sent comes
+        // back accepted and uncoded, so it carries no code.
         if (code is "verification-expired" or "verification-locked")
         {
             _verification = null;
@@ -457,10 +457,11 @@ public sealed partial class LauncherConnection(
 
     /// <summary>
     /// The frontend's wording of what just went wrong. The platform speaks underscore codes, the
-    /// frontend hyphenated ones; a failure that was neither coded nor rejected is an unreachable server.
+    /// frontend hyphenated ones; a failure that was neither coded, rejected nor accepted is an
+    /// unreachable server.
     /// </summary>
     private static string? AuthCode(ApiLoginResult result) =>
-        result.Code?.Replace('_', '-') ?? (result.Rejected ? null : "unreachable");
+        result.Code?.Replace('_', '-') ?? (result.Rejected || result.Accepted ? null : "unreachable");
 
     private async Task HandleQuickLoginAsync(JsonElement payload, CancellationToken ct)
     {
@@ -1192,13 +1193,17 @@ public sealed partial class LauncherConnection(
             return;
         }
 
-        // The rotated pair is always adopted in memory. It is written to disk only when a token is
-        // already stored for this account, so a session that is not remembered is never saved
-        // here.
-        _session = session with { AccessToken = refreshed.AccessToken, RefreshToken = refreshed.RefreshToken };
+        // The rotated pair is adopted in memory unless a logout or another sign-in replaced the
+        // session meanwhile. It is written to disk only when a token is already stored for this
+        // account, so a session that is not remembered is never saved here.
+        var renewed = session with { AccessToken = refreshed.AccessToken, RefreshToken = refreshed.RefreshToken };
+        if (_session == session)
+        {
+            _session = renewed;
+        }
         if (tokenStore.Load(session.AccountId) is not null)
         {
-            tokenStore.Save(_session);
+            tokenStore.Save(renewed);
         }
     }
 

@@ -170,7 +170,7 @@ public sealed class PlatformServer : IAsyncDisposable
             if (OpenTicket(ticketId) is not { } ticket)
                 return Refuse(410, "verification_expired", "The code has expired. Sign in again.");
             ticket.Code = Mail(ticket.Account);
-            return Results.Json(new { success = true, message = "A new code is on its way.", code = "verification_code_sent" });
+            return Results.Json(new { success = true, message = "A new code is on its way." });
         }
     }
 

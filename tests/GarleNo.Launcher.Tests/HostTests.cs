@@ -97,7 +97,9 @@ public class HostJobTests
         await launcher.SendAsync("auth:verify", new { code = "000000x" });
         Assert.Equal("verification-code-invalid", Text(await launcher.Next("auth:result"), "code"));
         await launcher.SendAsync("auth:resend");
-        Assert.Equal("verification-code-sent", Text(await launcher.Next("auth:result"), "code"));
+        // A new code sent is no error: the frame carries the server's message and no code.
+        var sent = await launcher.Next("auth:result");
+        Assert.Equal((null, "A new code is on its way."), (Text(sent, "code"), Text(sent, "error")));
         // The ticket was kept through the wrong code: the new one signs in.
         var code = File.ReadAllText(launcher.Platform.CodeFile("brom"));
         await launcher.SendAsync("auth:verify", new { code });

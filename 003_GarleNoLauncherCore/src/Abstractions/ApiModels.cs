@@ -21,11 +21,14 @@ public sealed record ApiAccount(
 public sealed record ApiLoginVerification(
     string? Ticket, string? Method, string? EmailHint);
 
+/// <summary>
+/// Accepted is a reply with success but no account, such as a resent code.
+/// </summary>
 public sealed record ApiLoginResult(
     bool Ok, string? Error, ApiAccount? Account,
     string? AccessToken, string? RefreshToken,
     bool Rejected = false, string? Code = null,
-    ApiLoginVerification? Verification = null);
+    ApiLoginVerification? Verification = null, bool Accepted = false);
 
 public sealed record SiteSettings(string Season, bool MaintenanceMode);
 
