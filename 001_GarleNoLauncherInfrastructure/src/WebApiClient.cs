@@ -263,7 +263,9 @@ public sealed class WebApiClient : ILauncherApi
     private static NewsItemDto ToNewsItem(BlogArticleDto article, Uri origin)
     {
         // The header image is resolved against the news URL and kept only if the result is https.
-        var image = Uri.TryCreate(origin, article.Header, out var absolute)
+        // A blank header is no image; resolved, it would be the news URL itself.
+        var image = !string.IsNullOrWhiteSpace(article.Header)
+            && Uri.TryCreate(origin, article.Header, out var absolute)
             && absolute.Scheme == Uri.UriSchemeHttps
                 ? absolute.ToString()
                 : null;
