@@ -573,7 +573,7 @@ public sealed class ChristmasLoader : SeasonLoader
 
         if (_blowing)
         {
-            Blow((DateTime.UtcNow - _blowStarted).TotalSeconds, step);
+            Blow((now - _blowStarted).TotalSeconds, step);
         }
 
         Advance(_gusts, _breath, step, gust =>

@@ -50,16 +50,17 @@ public sealed class GameProcessTracker
             return false;
         }
 
-        var ended = 0;
+        var ended = false;
         var gate = new Lock();
         void EndTracking()
         {
-            // Both the Exited handler and the window watcher call this; the exchange makes removal
-            // and the false notification happen exactly once. The gate keeps it after the true one.
+            // Both the Exited handler and the window watcher call this; the gate makes removal and
+            // the false notification happen exactly once, and keeps them after the true one.
             lock (gate)
             {
-                if (Interlocked.Exchange(ref ended, 1) == 0)
+                if (!ended)
                 {
+                    ended = true;
                     _running.TryRemove(accountId, out _);
                     StateChanged?.Invoke(accountId, false);
                 }
@@ -84,7 +85,7 @@ public sealed class GameProcessTracker
         // An exit between the check and here has already said false; true is not said after it.
         lock (gate)
         {
-            if (ended == 0)
+            if (!ended)
             {
                 StateChanged?.Invoke(accountId, true);
             }
