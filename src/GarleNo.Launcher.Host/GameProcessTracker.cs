@@ -101,7 +101,7 @@ public sealed class GameProcessTracker
     private async Task WatchWindowAsync(Process process, Action end)
     {
         var hadWindow = false;
-        var goneSince = TimeSpan.Zero;
+        var goneFor = TimeSpan.Zero;
         try
         {
             while (!process.HasExited)
@@ -110,9 +110,9 @@ public sealed class GameProcessTracker
                 if (_hasGameWindow(process.Id))
                 {
                     hadWindow = true;
-                    goneSince = TimeSpan.Zero;
+                    goneFor = TimeSpan.Zero;
                 }
-                else if (hadWindow && (goneSince += _pollInterval) >= _windowGoneFor)
+                else if (hadWindow && (goneFor += _pollInterval) >= _windowGoneFor)
                 {
                     // Closed via the in-game X: frees the account now instead of once the
                     // process finally exits.

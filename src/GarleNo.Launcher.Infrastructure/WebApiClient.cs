@@ -155,9 +155,9 @@ public sealed class WebApiClient : ILauncherApi
         {
             // The lang parameter is omitted when the language is empty; the page size is fixed at
             // 6.
-            var language2 = language is { Length: > 0 } ? $"&lang={Uri.EscapeDataString(language)}" : string.Empty;
+            var languageQuery = language is { Length: > 0 } ? $"&lang={Uri.EscapeDataString(language)}" : string.Empty;
             var list = await _http.GetFromJsonAsync<BlogListDto>(
-                $"{_config.NewsUrl}?limit=6{language2}", JsonOptions, ct);
+                $"{_config.NewsUrl}?limit=6{languageQuery}", JsonOptions, ct);
             var origin = new Uri(_config.NewsUrl);
 
             return list?.Articles is null

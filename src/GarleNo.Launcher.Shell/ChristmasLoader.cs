@@ -414,25 +414,25 @@ public sealed class ChristmasLoader : SeasonLoader
         // The wire hangs as a parabola that is `top` at both ends and `top + sag` in the middle.
         // The first strand dips from 3.5% to 10.5% of the height.
         _lights.Children.Clear();
-        (double top, double sag, double y)[] strands =
+        (double top, double sag, double offset)[] strands =
         [
             (0.035, 0.070, 0),
             (0.0, 0.045, 0.5),
         ];
 
-        foreach (var (top, sag, y) in strands)
+        foreach (var (top, sag, offset) in strands)
         {
-            Point Along(double lm)
+            Point Along(double fraction)
             {
-                return new Point(lm * w, h * (top + (4 * sag * lm * (1 - lm))));
+                return new Point(fraction * w, h * (top + (4 * sag * fraction * (1 - fraction))));
             }
 
             var wire = new PathFigure { StartPoint = Along(0) };
             // The small overshoot past 1 makes sure the last point, at 1, is reached despite the
             // floating-point sum: 50 segments in all.
-            for (var lm = 0.02; lm <= 1.0001; lm += 0.02)
+            for (var fraction = 0.02; fraction <= 1.0001; fraction += 0.02)
             {
-                wire.Segments.Add(new LineSegment(Along(lm), true));
+                wire.Segments.Add(new LineSegment(Along(fraction), true));
             }
 
             _lights.Children.Add(new Path
@@ -446,10 +446,10 @@ public sealed class ChristmasLoader : SeasonLoader
             var count = Math.Max(10, (int)(w / 70));
             for (var i = 0; i < count; i++)
             {
-                var point = Along((i + 0.5 + (y * 0.5)) / count); // the second strand sits between the first
+                var point = Along((i + 0.5 + (offset * 0.5)) / count); // the second strand sits between the first
                 // The second strand starts one color further on, so the bulbs of the two strands
                 // don't line up in color.
-                var color = BulbColors[(i + (int)(y * 2)) % BulbColors.Length];
+                var color = BulbColors[(i + (int)(offset * 2)) % BulbColors.Length];
                 var scale = Math.Max(7.0, h * 0.014);
                 var glow = new Ellipse { Width = scale * 5, Height = scale * 5, Fill = Spot((0, Color.FromArgb(150, color.R, color.G, color.B)), (1, Color.FromArgb(0, color.R, color.G, color.B))) };
                 var bulb = new Ellipse

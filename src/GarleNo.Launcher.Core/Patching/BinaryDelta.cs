@@ -89,11 +89,11 @@ public static class BinaryDelta
                 }
                 // Stops here because the next roll would read one byte past the end.
                 if (pos + Block == current.Length) break;
-                var out_ = current[pos];
+                var outgoing = current[pos];
                 // Arithmetic is modulo 2^32, like Sums. Each remaining byte's weight rises by one,
                 // and the incoming byte gets weight 1.
-                roll = roll - out_ + current[pos + Block];
-                sum = sum - (uint)Block * out_ + roll;
+                roll = roll - outgoing + current[pos + Block];
+                sum = sum - (uint)Block * outgoing + roll;
                 pos++;
             }
             WriteData(writer, current, copyStart, current.Length);
