@@ -118,7 +118,7 @@ public sealed class MainWindow : Window
         Loaded += OnLoaded;
         Closing += OnClosing;
         // Whatever comes to the front, the page's title bar follows.
-        Activated += (_, _) => PostToPage("window-focus");
+        Activated += (_, _) => PostToPage(PageMessages.WindowFocus);
         Deactivated += (_, _) => MinimizeBehindGame();
         Closed += OnClosed;
         StateChanged += (_, _) => ReportVisibility();
@@ -139,7 +139,7 @@ public sealed class MainWindow : Window
         var menu = new System.Windows.Forms.ContextMenuStrip();
         var open = new System.Windows.Forms.ToolStripMenuItem { Font = new System.Drawing.Font(menu.Font, System.Drawing.FontStyle.Bold) };
         open.Click += (_, _) => BringToFront();
-        _musicItem.Click += (_, _) => PostToPage("toggle-mute");
+        _musicItem.Click += (_, _) => PostToPage(PageMessages.ToggleMute);
         var folder = new System.Windows.Forms.ToolStripMenuItem();
         folder.Click += (_, _) => OpenGameFolder();
         var website = new System.Windows.Forms.ToolStripMenuItem();
@@ -195,7 +195,7 @@ public sealed class MainWindow : Window
         if (gameRunning && _web.CoreWebView2 is not null)
         {
             BringToFront();
-            PostToPage("confirm-close");
+            PostToPage(PageMessages.ConfirmClose);
             return;
         }
         if (gameRunning)
@@ -215,7 +215,7 @@ public sealed class MainWindow : Window
         {
             _web.Visibility = shown ? Visibility.Visible : Visibility.Hidden;
         }
-        PostToPage(shown ? "window-shown" : "window-hidden");
+        PostToPage(shown ? PageMessages.WindowShown : PageMessages.WindowHidden);
         if (shown)
         {
             SetPageMemory(CoreWebView2MemoryUsageTargetLevel.Normal);
@@ -790,42 +790,42 @@ public sealed class MainWindow : Window
         }
         switch (type)
         {
-            case "window:minimize":
+            case PageMessages.WindowMinimize:
                 WindowState = WindowState.Minimized;
                 break;
-            case "window:maximize":
+            case PageMessages.WindowMaximize:
                 WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
                 break;
-            case "window:close":
+            case PageMessages.WindowClose:
                 HideToTray();
                 break;
-            case "music":
+            case PageMessages.Music:
                 // Parsing again cannot throw here, because the same text already parsed above.
                 using (var document = JsonDocument.Parse(e.WebMessageAsJson))
                 {
                     _musicItem.Checked = document.RootElement.TryGetProperty("on", out var on) && on.ValueKind == JsonValueKind.True;
                 }
                 break;
-            case "window:close-confirmed":
+            case PageMessages.WindowCloseConfirmed:
                 // The flag must be set before Close, or OnClosing would cancel the close and only
                 // hide the window.
                 _forceClose = true;
                 KillGameProcesses();
                 Close();
                 break;
-            case "window:drag":
+            case PageMessages.WindowDrag:
                 StartNativeDrag();
                 break;
-            case "pick-folder":
+            case PageMessages.PickFolder:
                 PickGameFolder();
                 break;
-            case "season":
+            case PageMessages.Season:
                 OnSeasonMessage(e.WebMessageAsJson);
                 break;
-            case "open-game-folder":
+            case PageMessages.OpenGameFolder:
                 OpenGameFolder();
                 break;
-            case "game:ready":
+            case PageMessages.GameReady:
                 // The tray tells the player the game is ready, however they left the launcher.
                 _tray.ShowBalloonTip(5000, "GarleNo",
                     ShellText.For(new LocalSettingsStore().Language).Ready,
@@ -845,7 +845,7 @@ public sealed class MainWindow : Window
         var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "Select the NosTale game folder" };
         if (dialog.ShowDialog(this) == true)
         {
-            PostJsonToPage(JsonSerializer.Serialize(new { type = "folder-picked", path = dialog.FolderName }));
+            PostJsonToPage(JsonSerializer.Serialize(new { type = PageMessages.FolderPicked, path = dialog.FolderName }));
         }
     }
 
