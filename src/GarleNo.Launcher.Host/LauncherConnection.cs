@@ -974,7 +974,7 @@ public sealed partial class LauncherConnection(
             }
 
             // The signature is fetched from the manifest URL with ".sig" appended.
-            var signature = await downloader.DownloadStringAsync(config.PatchlistUrl + ".sig", ct);
+            var signature = await downloader.DownloadStringAsync(config.PatchlistUrl + ManifestSignature.Suffix, ct);
             if (ManifestSignature.IsValid(json, signature, config.ManifestPublicKey))
             {
                 return json;

@@ -231,7 +231,7 @@ public sealed class WebApiClient : ILauncherApi
 
             await using var stream = await response.Content.ReadAsStreamAsync(ct);
             using var buffer = new MemoryStream();
-            var chunk = new byte[81_920];
+            var chunk = new byte[StreamDefaults.BufferSize];
 
             while (true)
             {

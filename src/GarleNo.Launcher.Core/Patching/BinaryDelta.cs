@@ -115,7 +115,7 @@ public static class BinaryDelta
         using var gzip = new GZipStream(delta, CompressionMode.Decompress, leaveOpen: true);
         // One shared buffer handles both the delta header read and data copying, and is returned
         // on every path (including cancellation).
-        var buf = System.Buffers.ArrayPool<byte>.Shared.Rent(81920);
+        var buf = System.Buffers.ArrayPool<byte>.Shared.Rent(StreamDefaults.BufferSize);
         try
         {
             // A delta shorter than the magic throws EndOfStreamException, not

@@ -73,7 +73,7 @@ public sealed class OfficialPatchSession
                 pending.Add(entry);
             else
                 // The file is current, so any .part left behind by an earlier interrupted download is stale.
-                File.Delete(PatchPath.ResolveUnderGameDirectory(_gameDirectory, entry.File + ".part"));
+                File.Delete(PatchPath.ResolveUnderGameDirectory(_gameDirectory, entry.File + PatchManifest.PartialSuffix));
 
             checkedCount++;
 
@@ -254,7 +254,7 @@ public sealed class OfficialPatchSession
         Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
 
         dest = PatchPath.ResolveUnderGameDirectory(_gameDirectory, entry.File);
-        var part = PatchPath.ResolveUnderGameDirectory(_gameDirectory, entry.File + ".part");
+        var part = PatchPath.ResolveUnderGameDirectory(_gameDirectory, entry.File + PatchManifest.PartialSuffix);
 
         // Bytes land in the .part file, so the existing file stays intact until the new copy
         // verifies.

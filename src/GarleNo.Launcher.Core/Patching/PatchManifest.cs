@@ -22,7 +22,7 @@ public sealed record PatchManifest(
     /// <summary>
     /// A delta lives beside the full file under the same URL plus ".nndelta".
     /// </summary>
-    public string DeltaUrlFor(PatchManifestEntry entry) => UrlFor(entry) + ".nndelta";
+    public string DeltaUrlFor(PatchManifestEntry entry) => UrlFor(entry) + BinaryDelta.Suffix;
 }
 
 public sealed record PatchManifestEntry(

@@ -65,7 +65,7 @@ public static class LauncherUpdateService
         {
             // The signature URL is the manifest URL with ".sig" appended.
             string signature = await LauncherUpdatePolicy.GetSecureStringAsync(
-                http, new Uri(manifestUri + ".sig"), manifestTimeout.Token);
+                http, new Uri(manifestUri + ManifestSignature.Suffix), manifestTimeout.Token);
             // The raw text is verified before parsing, so the bytes that are checked are the bytes
             // that get deserialized.
             if (!ManifestSignature.IsValid(manifestJson, signature, publicKey))
@@ -115,7 +115,7 @@ public static class LauncherUpdateService
             Directory.CreateDirectory(payloadDirectory);
             await ExtractPayloadAsync(packagePath, payloadDirectory, files, ct);
             // Ties the manifest version to the executable's own file version.
-            VerifyExecutableVersion(Path.Combine(payloadDirectory, "LordaDor.exe"), candidateVersion);
+            VerifyExecutableVersion(Path.Combine(payloadDirectory, LauncherUpdatePolicy.LauncherExecutableName), candidateVersion);
 
             LauncherApplyPlan plan = new()
             {
@@ -152,7 +152,7 @@ public static class LauncherUpdateService
         string currentExe = Environment.ProcessPath
             ?? throw new InvalidOperationException("The launcher executable path is unavailable.");
         string launcherDirectory = Path.GetFullPath(AppContext.BaseDirectory);
-        string expectedExe = Path.Combine(launcherDirectory, "LordaDor.exe");
+        string expectedExe = Path.Combine(launcherDirectory, LauncherUpdatePolicy.LauncherExecutableName);
         // The worker is started from currentExe, so it must be the launcher in the install folder.
         if (!LauncherUpdatePolicy.PathsEqual(currentExe, expectedExe))
         {
@@ -180,7 +180,7 @@ public static class LauncherUpdateService
             Verb = requiresElevation ? "runas" : string.Empty,
             WindowStyle = ProcessWindowStyle.Hidden
         };
-        startInfo.ArgumentList.Add("--bootstrap-update");
+        startInfo.ArgumentList.Add(LauncherUpdateWorker.BootstrapSwitch);
         // Argument order: mode flag, parent PID, staging folder, install folder.
         startInfo.ArgumentList.Add(Environment.ProcessId.ToString());
         startInfo.ArgumentList.Add(staging);
@@ -296,10 +296,10 @@ public static class LauncherUpdateService
         }
 
         // CreateNew fails rather than overwriting an existing file.
-        await using FileStream output = new(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920,
+        await using FileStream output = new(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, StreamDefaults.BufferSize,
             FileOptions.SequentialScan | FileOptions.Asynchronous);
         await using Stream input = await response.Content.ReadAsStreamAsync(ct);
-        byte[] buffer = new byte[81920];
+        byte[] buffer = new byte[StreamDefaults.BufferSize];
         long received = 0;
         int percent = -1;
         using CancellationTokenSource stall = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -395,7 +395,7 @@ public static class LauncherUpdateService
             string destination = LauncherUpdatePolicy.ResolveUnderRoot(payloadDirectory, relativePath);
             Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
             await using (Stream input = entry.Open())
-            await using (FileStream output = new(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920,
+            await using (FileStream output = new(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, StreamDefaults.BufferSize,
                 FileOptions.SequentialScan | FileOptions.Asynchronous))
             {
                 await input.CopyToAsync(output, ct);
@@ -403,7 +403,7 @@ public static class LauncherUpdateService
 
             await VerifyFileAsync(destination, expectedFile.Size, expectedFile.Sha256, ct);
             // The signature is checked only when a thumbprint is configured.
-            if (relativePath.Equals("LordaDor.exe", StringComparison.OrdinalIgnoreCase)
+            if (relativePath.Equals(LauncherUpdatePolicy.LauncherExecutableName, StringComparison.OrdinalIgnoreCase)
                 && LauncherDefaults.PublisherCertificateThumbprint is { Length: > 0 } thumbprint)
             {
                 LauncherSignatureVerifier.Verify(destination, thumbprint);
@@ -426,7 +426,7 @@ public static class LauncherUpdateService
             throw new InvalidDataException("Size mismatch for " + Path.GetFileName(path) + ".");
         }
 
-        await using FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.Read, 81920,
+        await using FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.Read, StreamDefaults.BufferSize,
             FileOptions.SequentialScan | FileOptions.Asynchronous);
         byte[] hash = await SHA256.HashDataAsync(stream, ct);
         // ToHexString yields upper-case hex. The manifest hash is passed on as written.

@@ -88,7 +88,7 @@ public static class LauncherUpdateWorker
             throw new DirectoryNotFoundException("The update staging or target directory does not exist.");
 
         var installedLauncherPath =
-            LauncherUpdatePolicy.ResolveUnderRoot(targetDirectory, "LordaDor.exe");
+            LauncherUpdatePolicy.ResolveUnderRoot(targetDirectory, LauncherUpdatePolicy.LauncherExecutableName);
         var currentImagePath = Environment.ProcessPath ??
                                throw new InvalidOperationException(
                                    "The bootstrap executable path is unavailable.");
@@ -164,7 +164,7 @@ public static class LauncherUpdateWorker
         if (workerPid == Environment.ProcessId || !Directory.Exists(targetDirectory))
             throw new InvalidOperationException("The worker cleanup command is invalid.");
         var installedLauncherPath =
-            LauncherUpdatePolicy.ResolveUnderRoot(targetDirectory, "LordaDor.exe");
+            LauncherUpdatePolicy.ResolveUnderRoot(targetDirectory, LauncherUpdatePolicy.LauncherExecutableName);
         if (!LauncherUpdatePolicy.PathsEqual(
                 Environment.ProcessPath ??
                     throw new InvalidOperationException("The cleanup executable path is unavailable."),
@@ -226,7 +226,7 @@ public static class LauncherUpdateWorker
         if (!Directory.Exists(stagingDirectory) || !Directory.Exists(targetDirectory))
             throw new DirectoryNotFoundException("The update staging or target directory does not exist.");
         var installedLauncherPath =
-            LauncherUpdatePolicy.ResolveUnderRoot(targetDirectory, "LordaDor.exe");
+            LauncherUpdatePolicy.ResolveUnderRoot(targetDirectory, LauncherUpdatePolicy.LauncherExecutableName);
         var currentWorkerPath = Environment.ProcessPath;
         // A running image cannot be overwritten, so the worker must be a separate copy.
         if (currentWorkerPath != null &&
@@ -236,7 +236,7 @@ public static class LauncherUpdateWorker
             throw new InvalidOperationException("Apply mode must run from a temporary launcher copy.");
         }
 
-        var planPath = Path.Combine(stagingDirectory, "update-plan.json");
+        var planPath = Path.Combine(stagingDirectory, LauncherUpdateService.PlanFileName);
         var plan = JsonSerializer.Deserialize<LauncherApplyPlan>(
                        File.ReadAllText(planPath), LauncherUpdateService.JsonOptions) ??
                    throw new InvalidDataException("The staged launcher update plan is invalid.");
@@ -248,10 +248,10 @@ public static class LauncherUpdateWorker
                                  "The current launcher version is unavailable.");
         LauncherUpdatePolicy.EnsureUpgrade(updateVersion, currentVersion);
         var files = LauncherUpdatePolicy.ValidateFiles(plan.Files);
-        var payloadDirectory = Path.Combine(stagingDirectory, "payload");
+        var payloadDirectory = Path.Combine(stagingDirectory, LauncherUpdateService.PayloadDirectoryName);
         // The staged executable is checked before any waiting or file changes.
         LauncherUpdateService.VerifyExecutableVersion(
-            Path.Combine(payloadDirectory, "LordaDor.exe"),
+            Path.Combine(payloadDirectory, LauncherUpdatePolicy.LauncherExecutableName),
             updateVersion);
 
         UpdateLog.Write($"Waiting for launcher PID {launcherPid} and bootstrap PID {bootstrapPid}.");
@@ -270,7 +270,7 @@ public static class LauncherUpdateWorker
             // silently restores these files and relaunches the previous executable.
             foreach (var file in files.OrderBy(
                          static file => file.Path.Equals(
-                             "LordaDor.exe", StringComparison.OrdinalIgnoreCase)
+                             LauncherUpdatePolicy.LauncherExecutableName, StringComparison.OrdinalIgnoreCase)
                              ? 1 : 0)) ApplyFile(file, payloadDirectory, targetDirectory, backupDirectory, applied);
             UpdateLog.Write($"Applied launcher update {plan.Version}; relaunching.");
             using var startupHealth = LauncherUpdateHealth.CreateWaitHandle(out var healthEvent);
@@ -452,10 +452,10 @@ public static class LauncherUpdateWorker
                 // The backup is a copy of the old file, not a move, so the destination stays in
                 // place until the final move.
                 using var oldFile = new FileStream(
-                    destination, FileMode.Open, FileAccess.Read, FileShare.Read, 80 * 1024,
+                    destination, FileMode.Open, FileAccess.Read, FileShare.Read, StreamDefaults.BufferSize,
                     FileOptions.SequentialScan);
                 oldBackup = new FileStream(
-                    backup, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Read, 80 * 1024,
+                    backup, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Read, StreamDefaults.BufferSize,
                     FileOptions.SequentialScan);
                 oldFile.CopyTo(oldBackup);
                 oldBackup.Flush(flushToDisk: true);
@@ -465,7 +465,7 @@ public static class LauncherUpdateWorker
             }
 
             using (var temporaryFile = new FileStream(
-                       temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 80 * 1024,
+                       temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, StreamDefaults.BufferSize,
                        FileOptions.SequentialScan))
             {
                 verifiedSource.CopyTo(temporaryFile);
@@ -494,7 +494,7 @@ public static class LauncherUpdateWorker
             FileMode.Open,
             FileAccess.Read,
             FileShare.Read,
-            80 * 1024,
+            StreamDefaults.BufferSize,
             FileOptions.SequentialScan);
         try
         {
@@ -502,7 +502,7 @@ public static class LauncherUpdateWorker
             // bytes copied later are the bytes verified.
             LauncherUpdateService.VerifyFileAsync(source, file.Size, file.Sha256, CancellationToken.None)
                 .GetAwaiter().GetResult();
-            if (file.Path.Equals("LordaDor.exe", StringComparison.OrdinalIgnoreCase))
+            if (file.Path.Equals(LauncherUpdatePolicy.LauncherExecutableName, StringComparison.OrdinalIgnoreCase))
             {
                 var thumbprint = LauncherDefaults.PublisherCertificateThumbprint;
                 if (!string.IsNullOrEmpty(thumbprint))
@@ -547,7 +547,7 @@ public static class LauncherUpdateWorker
                     item.Backup.Position = 0;
                     using (var restored = new FileStream(
                                restoreTemp, FileMode.CreateNew, FileAccess.Write, FileShare.None,
-                               80 * 1024, FileOptions.SequentialScan))
+                               StreamDefaults.BufferSize, FileOptions.SequentialScan))
                     {
                         item.Backup.CopyTo(restored);
                         restored.Flush(flushToDisk: true);
