@@ -253,7 +253,6 @@ public sealed class OfficialPatchSession
         var dest = PatchPath.ResolveUnderGameDirectory(_gameDirectory, entry.File);
         Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
 
-        dest = PatchPath.ResolveUnderGameDirectory(_gameDirectory, entry.File);
         var part = PatchPath.ResolveUnderGameDirectory(_gameDirectory, entry.File + PatchManifest.PartialSuffix);
 
         // Bytes land in the .part file, so the existing file stays intact until the new copy

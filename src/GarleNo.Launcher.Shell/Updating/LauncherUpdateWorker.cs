@@ -102,8 +102,6 @@ public static class LauncherUpdateWorker
             targetDirectory,
             $"{WorkerFilePrefix}{Guid.NewGuid():N}.exe");
 
-        Process process;
-        var exitCode = 0;
         try
         {
             File.Copy(currentImagePath, worker);
@@ -136,13 +134,10 @@ public static class LauncherUpdateWorker
             };
             // Returns as soon as the worker starts. The worker receives this process's id and
             // waits for it to exit as well.
-            process = Process.Start(startInfo) ??
+            using var process = Process.Start(startInfo) ??
                 throw new InvalidOperationException("Failed to start the protected update worker.");
-            using (process)
-            {
-                UpdateLog.Write($"Started protected update worker PID {process.Id}.");
-                return exitCode;
-            }
+            UpdateLog.Write($"Started protected update worker PID {process.Id}.");
+            return 0;
         }
         catch
         {
