@@ -561,13 +561,17 @@ public sealed class ChristmasLoader : SeasonLoader
             Canvas.SetTop(particle.Dot, particle.Y);
         }
 
+        // The slowing and speeding count per 60th of a second, so one factor each serves every
+        // particle of this frame.
+        var drag = Math.Pow(0.985, step * 60);
+        var growth = Math.Pow(1.025, step * 60);
         Advance(_puffs, _nearSnow, step, puff =>
         {
             puff.X += puff.Vx * step;
             puff.Y += puff.Vy * step;
             // Gravity is 520 px/s², and sideways speed loses 1.5% every 60th of a second.
             puff.Vy += 520.0 * step;
-            puff.Vx *= Math.Pow(0.985, step * 60);
+            puff.Vx *= drag;
             puff.Dot.Opacity = 1 - (puff.Life / puff.Max);
         });
 
@@ -579,7 +583,6 @@ public sealed class ChristmasLoader : SeasonLoader
         Advance(_gusts, _breath, step, gust =>
         {
             // Speed grows by 2.5% each 60th of a second, about 4.4 times over one second.
-            var growth = Math.Pow(1.025, step * 60);
             gust.Vx *= growth; // it picks up speed as it goes
             gust.Vy *= growth;
             gust.X += gust.Vx * step;
